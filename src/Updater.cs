@@ -93,10 +93,7 @@ namespace EstateCard.Launcher
             try
             {
                 _currentErrors.Clear();
-                var currentProcess = Process.GetCurrentProcess();
-                var exeLocation = currentProcess.MainModule.FileName;
-                var baseDir = Path.GetDirectoryName(exeLocation);
-                ExtractUpdate(baseDir);
+                ExtractUpdate(AppDomain.CurrentDomain.BaseDirectory);
             }
             catch (Exception ex)
             {
