@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using EstateCard.Launcher;
 using Ionic.Zip;
 using Xunit;
 

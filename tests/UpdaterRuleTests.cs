@@ -1,4 +1,3 @@
-using EstateCard.Launcher;
 using Xunit;
 
 namespace EstateCard.Launcher.Tests
