@@ -26,8 +26,6 @@ namespace EstateCard.Launcher.Tests
         {
             _app = Directory.CreateDirectory(Path.Combine(_dir, "app")).FullName;
             _tmp = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName;
-            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-                File.Copy(file, Path.Combine(_app, Path.GetFileName(file)));
         }
 
         public void Dispose()
@@ -70,7 +68,7 @@ namespace EstateCard.Launcher.Tests
         [Fact]
         public void Job4_BarAndLabelFollowTheDownload()
         {
-            // An empty archive: the program runs in this process and unpacks into the tests' own folder.
+            // An empty archive, since the program runs in this process and would unpack into the tests' own folder.
             var halfway = new ManualResetEvent(false);
             var url = Serve(Zip(), halfway);
             var run = new Thread(() => typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new[] { url } }));
@@ -118,6 +116,8 @@ namespace EstateCard.Launcher.Tests
 
         private Process Start(string url, bool withDisplay = true)
         {
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+                File.Copy(file, Path.Combine(_app, Path.GetFileName(file)));
             var info = new ProcessStartInfo("mono", "Launcher.exe " + url) { WorkingDirectory = _app, UseShellExecute = false };
             info.EnvironmentVariables["TMPDIR"] = _tmp;
             if (!withDisplay)
