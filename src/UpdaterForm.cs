@@ -93,7 +93,7 @@ namespace EstateCard.Launcher
             }
             finally
             {
-                if (Program.Updater.IsCurrentSucess || Program.Updater.IsAttemptsSpent)
+                if (e.Error != null || Program.Updater.IsCurrentSucess || Program.Updater.IsAttemptsSpent)
                 {
                     Application.Exit();
                 }

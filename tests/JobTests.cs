@@ -114,6 +114,22 @@ namespace EstateCard.Launcher.Tests
             Assert.Contains("404", (await completed.Task).Error.Message);
         }
 
+        [Fact]
+        public void Job7_FailedDownloadOfARetryIsShownAndClosed()
+        {
+            // The refused archive writes nothing into the tests' folder; the retry's download gets a 404.
+            // A domain of its own: under Mono, a domain's forms send their calls to the thread that made the first form there, and job 4 runs in this one.
+            var url = Serve(Zip("../x", "evil"), times: 1);
+            var domain = AppDomain.CreateDomain("job7", null, AppDomain.CurrentDomain.SetupInformation);
+            var run = new Thread(() => domain.ExecuteAssembly(typeof(Program).Assembly.Location, new[] { url })) { IsBackground = true };
+            run.SetApartmentState(ApartmentState.STA);
+            run.Start();
+            domain.DoCallBack(CloseErrorBox);
+            Assert.True(run.Join(30000));
+            domain.DoCallBack(() => File.Delete(Program.Updater.DownloadedUpdateFile));
+            Assert.Equal(2, _requests);
+        }
+
         private Process Start(string url, bool withDisplay = true)
         {
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
@@ -125,8 +141,8 @@ namespace EstateCard.Launcher.Tests
             return Process.Start(info);
         }
 
-        // Serves body to every request (404 when null); with halfway, stops after half of it until that is set.
-        private string Serve(byte[] body, WaitHandle halfway = null)
+        // Serves body to the first times requests, 404 after them or when it is null; with halfway, stops after half of it until that is set.
+        private string Serve(byte[] body, WaitHandle halfway = null, int times = int.MaxValue)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -139,8 +155,7 @@ namespace EstateCard.Launcher.Tests
                 while (_listener.IsListening)
                 {
                     var context = _listener.GetContext();
-                    Interlocked.Increment(ref _requests);
-                    if (body == null)
+                    if (Interlocked.Increment(ref _requests) > times || body == null)
                         context.Response.StatusCode = 404;
                     else
                     {
@@ -167,6 +182,14 @@ namespace EstateCard.Launcher.Tests
                 zip.Save(stream);
                 return stream.ToArray();
             }
+        }
+
+        private static void CloseErrorBox()
+        {
+            Assert.True(SpinWait.SpinUntil(() => Application.OpenForms.Count == 2, 30000));
+            var error = Application.OpenForms[1];
+            Assert.Equal("Ошибка", error.Text);
+            error.Invoke(new Action(error.Close));
         }
 
         private static string ShownProgress()
