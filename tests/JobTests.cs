@@ -13,7 +13,7 @@ using Xunit;
 
 namespace EstateCard.Launcher.Tests
 {
-    // One class, so that the jobs run one at a time: job 3 starts a process of the launcher's name.
+    // One class, so that the tests run one at a time: the waiting test starts a process of the launcher's name.
     public class JobTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
@@ -35,7 +35,7 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public void Job1_WithoutArgumentClosesAtOnceWithoutWindow()
+        public void WithoutArgumentClosesAtOnceWithoutWindow()
         {
             var updater = Start(null, withDisplay: false);
             Assert.True(updater.WaitForExit(30000));
@@ -43,13 +43,13 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public void Job2_MalformedAddressIsRefusedBeforeAnyDownload()
+        public void MalformedAddressIsRefusedBeforeAnyDownload()
         {
             Assert.Throws<UriFormatException>(() => new Updater("http//127.0.0.1/update.zip"));
         }
 
         [Fact]
-        public void Job3_WaitsUntilTheLauncherHasEnded()
+        public void WaitsUntilTheLauncherHasEnded()
         {
             var fakeLauncher = Path.Combine(_dir, "EstateCardUpd");
             File.Copy("/bin/sleep", fakeLauncher);
@@ -66,7 +66,7 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public void Job4_BarAndLabelFollowTheDownload()
+        public void BarAndLabelFollowTheDownload()
         {
             // An empty archive, since the program runs in this process and would unpack into the tests' own folder.
             var halfway = new ManualResetEvent(false);
@@ -80,7 +80,7 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public void Job5_UnpacksOverItsOwnFolderAndCloses()
+        public void UnpacksOverItsOwnFolderAndCloses()
         {
             File.WriteAllText(Path.Combine(_app, "readme.txt"), "old");
             var updater = Start(Serve(Zip("readme.txt", "new", "sub/a.txt", "a", "папка/файл.txt", "я")));
@@ -93,7 +93,7 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public void Job6_ArchiveWithEntryOutsideIsRefusedWholeAndRetried()
+        public void ArchiveWithEntryOutsideIsRefusedWholeAndRetried()
         {
             var updater = Start(Serve(Zip("ok.txt", "ok", "../x", "evil")));
             Assert.True(updater.WaitForExit(60000));
@@ -103,7 +103,7 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public async Task Job7_FailedDownloadReachesCompletedWithItsError()
+        public async Task FailedDownloadReachesCompletedWithItsError()
         {
             var updater = new Updater(Serve(null));
             var completed = new TaskCompletionSource<AsyncCompletedEventArgs>();
@@ -115,12 +115,12 @@ namespace EstateCard.Launcher.Tests
         }
 
         [Fact]
-        public void Job7_FailedDownloadOfARetryIsShownAndClosed()
+        public void FailedDownloadOfARetryIsShownAndClosed()
         {
             // The refused archive writes nothing into the tests' folder; the retry's download gets a 404.
-            // A domain of its own: under Mono, a domain's forms send their calls to the thread that made the first form there, and job 4 runs in this one.
+            // A domain of its own: under Mono, a domain's forms send their calls to the thread that made the first form there, and the progress test runs in this one.
             var url = Serve(Zip("../x", "evil"), times: 1);
-            var domain = AppDomain.CreateDomain("job7", null, AppDomain.CurrentDomain.SetupInformation);
+            var domain = AppDomain.CreateDomain("retry", null, AppDomain.CurrentDomain.SetupInformation);
             var run = new Thread(() => domain.ExecuteAssembly(typeof(Program).Assembly.Location, new[] { url })) { IsBackground = true };
             run.SetApartmentState(ApartmentState.STA);
             run.Start();
